@@ -89,9 +89,10 @@ namespace MGS1CZ.Tests
 
         void WritePatch()
         {
-            var patch = PatchEngineTests.Patch("MGS1CZ01", (0x100, "CESKY-01"), (0x104, "XX"), (Disc1Size - 8, "POSLEDNI"));
+            var patch = PatchEngineTests.Patch("MGS1CZ01", (0x100, "CESKY-01"), (0x104, "XX"), (Disc1Size - 8, "POSLEDNI"))
+                .Concat(PatchEngineTests.Sentinel).ToArray();
             using (var gz = new GZipStream(File.Create(patchPath), CompressionMode.Compress))
-                gz.Write(patch.Concat(PatchEngineTests.Sentinel).ToArray(), 0, patch.Length + 8);
+                gz.Write(patch, 0, patch.Length);
         }
 
         string BigGame() => Game("game", AlldataSize, (Disc1Offset + 0xF8, Original), (AlldataSize - 8, "LASTBYTE"));
