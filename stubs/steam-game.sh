@@ -46,10 +46,14 @@ registry="$dir/registry/LocalMachine/software/valve/steam"
 mkdir -p "$registry"
 echo "<values><value name=\"InstallPath\" type=\"string\">$dir/steam</value></values>" > "$registry/values.xml"
 
+# VALUE as COUNT little-endian bytes.
+little_endian() {
+    printf "$(printf "%0$(($1 * 2))x" "$2" | sed -E 's/(..)/\1 /g' | awk '{for (i = NF; i > 0; i--) printf "\\x%s", $i}')"
+}
 # One record: 8-byte offset (uint64 LE), 4-byte length (uint32 LE), then the bytes.
 record() {
-    printf "$(printf '%016x' "$1" | sed -E 's/(..)/\1 /g' | awk '{for (i = 8; i > 0; i--) printf "\\x%s", $i}')"
-    printf "$(printf '%08x' "${#2}" | sed -E 's/(..)/\1 /g' | awk '{for (i = 4; i > 0; i--) printf "\\x%s", $i}')"
+    little_endian 8 "$1"
+    little_endian 4 "${#2}"
     printf '%s' "$2"
 }
 {
