@@ -116,10 +116,11 @@ namespace MGS1CZ
                 AutoSize = false, Size = new Size(575, 45),
                 Location = new Point(22, y), Checked = false
             };
-            // The lambda reads btnInstall only when the box changes, and by then the button has
-            // been assigned further down.
+            // The lambda reads the buttons only when the box changes, and by then both have been
+            // assigned further down. Uninstall is disabled while an install or uninstall runs, and
+            // the box then leaves install disabled too.
             chkAgree.CheckedChanged += (s, ev) => {
-                btnInstall.Enabled = chkAgree.Checked;
+                btnInstall.Enabled = chkAgree.Checked && btnUninstall.Enabled;
             };
             Controls.Add(chkAgree);
 
