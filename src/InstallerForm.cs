@@ -313,7 +313,7 @@ namespace MGS1CZ
             {
                 foreach (var steamDir in paths)
                 {
-                    string testPath = $@"{drive}:\{steamDir}\steamapps\common\MGS1";
+                    string testPath = $@"{drive}:\{steamDir}\steamapps\common\{SteamFolderName}";
                     if (ValidateGamePath(testPath))
                     {
                         txtGamePath.Text = testPath;
