@@ -221,7 +221,7 @@ namespace MGS1CZ
 
             y += 20;
 
-            var link1 = new LinkLabel {
+            var webLink = new LinkLabel {
                 Text = "fanpreklady.example/preklady",
                 Font = new Font("Segoe UI", 8.5f),
                 LinkColor = Color.FromArgb(160, 160, 140),
@@ -230,12 +230,12 @@ namespace MGS1CZ
                 AutoSize = true, Location = new Point(20, y),
                 BackColor = Color.Transparent
             };
-            link1.LinkClicked += (s, ev) => {
+            webLink.LinkClicked += (s, ev) => {
                 System.Diagnostics.Process.Start("https://fanpreklady.example/preklady");
             };
-            Controls.Add(link1);
+            Controls.Add(webLink);
 
-            var link2 = new LinkLabel {
+            var discordLink = new LinkLabel {
                 Text = "Discord komunita",
                 Font = new Font("Segoe UI", 8.5f),
                 LinkColor = Color.FromArgb(114, 137, 218),
@@ -244,10 +244,10 @@ namespace MGS1CZ
                 AutoSize = true, Location = new Point(220, y),
                 BackColor = Color.Transparent
             };
-            link2.LinkClicked += (s, ev) => {
+            discordLink.LinkClicked += (s, ev) => {
                 System.Diagnostics.Process.Start("https://discord.com/invite/EXAMPLE");
             };
-            Controls.Add(link2);
+            Controls.Add(discordLink);
 
             // Auto-detect game path
             AutoDetectGamePath();
