@@ -595,8 +595,7 @@ namespace MGS1CZ
                 }
 
                 progressBar.Value = 50;
-                long patchSize = memStream.Length;
-                Log($"  [OK] Dekomprimovano: {patchSize / 1048576} MB", Color.FromArgb(140, 180, 120));
+                Log($"  [OK] Dekomprimovano: {memStream.Length / 1048576} MB", Color.FromArgb(140, 180, 120));
 
                 Log("");
                 Log("Aplikuji cesky preklad...", Color.White);

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 
 namespace MGS1CZ
 {
@@ -21,8 +20,7 @@ namespace MGS1CZ
             // Verify magic
             var magic = new byte[8];
             patchStream.Read(magic, 0, 8);
-            string magicStr = System.Text.Encoding.ASCII.GetString(magic);
-            if (magicStr != "MGS1CZ01")
+            if (System.Text.Encoding.ASCII.GetString(magic) != "MGS1CZ01")
                 throw new InvalidDataException("Neplatny patch soubor (spatna hlavicka).");
 
             // Count records for progress
@@ -63,7 +61,7 @@ namespace MGS1CZ
 
                     var data = new byte[len];
                     int totalRead = 0;
-                    while (totalRead < (int)len)
+                    while (totalRead < len)
                     {
                         int r = patchStream.Read(data, totalRead, (int)len - totalRead);
                         if (r == 0) break;
@@ -72,8 +70,7 @@ namespace MGS1CZ
 
                     // For example, record offset 0x100 with the installer's offset 4933191680
                     // lands at byte 4933191936.
-                    long pos = disc1Offset + (long)off;
-                    fs.Seek(pos, SeekOrigin.Begin);
+                    fs.Seek(disc1Offset + (long)off, SeekOrigin.Begin);
                     fs.Write(data, 0, (int)len);
                     applied++;
 
